@@ -100,7 +100,8 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                 {
                     System.Console.WriteLine("Applying animation modifications");
 
-                    String slist = file.Substring(0, file.IndexOf('.'));
+                    String slist = Path.GetFileName(file);
+                    slist = slist.Substring(0, slist.IndexOf('.'));
                     String[] parts = slist.Split('@');
                     String skeleton = parts[1] + ".skel";
                     int blender_id = Convert.ToInt32(parts[2]);
@@ -197,7 +198,6 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                             {
                                 return (result);
                             }
-                            break;
                         }
                     }
                 }
