@@ -37,7 +37,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
             return Path.Combine(m_root, name + ".anim");
         }
 
-        /// <summary>Writes the clip list and each listed animation that has content.</summary>
+        /// <summary>Writes the clip list and each animation it lists.</summary>
         private void ClipList(String name, params String[] anims)
         {
             foreach (String anim in anims)
@@ -63,11 +63,11 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
             }
         }
 
-        private int RunTools(String combine = null, String edit = null)
+        private int RunTools(String combine = null)
         {
             return Run("--coalesce", Path.Combine(Stubs, "coalesce"),
                        "--combine", combine ?? Path.Combine(Stubs, "animcombine"),
-                       "--edit", edit ?? Path.Combine(Stubs, "animedit"),
+                       "--edit", Path.Combine(Stubs, "animedit"),
                        "--inputdir", m_in, "--outputdir", m_out, "--framelimit", "30",
                        "--dofinjection", Path.Combine(m_root, "dof.xml"));
         }
@@ -148,7 +148,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
             File.SetUnixFileMode(failing, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             ClipList("run@hero@1", "run");
             ClipList("walk@hero@1", "walk");
-            Assert.Equal(3, RunTools(combine: failing));
+            Assert.Equal(3, RunTools(failing));
             Assert.False(Directory.Exists(m_out));
         }
     }
