@@ -111,7 +111,8 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                         String filename;
                         while ((filename = sr.ReadLine()) != null)
                         {
-                            filenames_anim.Add(filename.Trim());
+                            if (filename.Trim().Length > 0)
+                                filenames_anim.Add(filename.Trim());
                         }
                         sr.Close();
                     }
@@ -131,7 +132,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                     {
                         // The animation path is the listed name up to its first '.', plus ".anim".
                         // For example "clips/walk.xml" becomes "clips/walk.anim".
-                        String local_animfilename = filename_anim.Substring(0, filename_anim.IndexOf('.')) + ".anim";
+                        String local_animfilename = filename_anim.Split('.')[0] + ".anim";
                         /* Check animfile exists. */
                         if (!(System.IO.File.Exists(local_animfilename)))
                         {
@@ -147,7 +148,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                         {
                             // The same file is passed as both inputs and as the output, so it is
                             // rewritten in place.
-                            String arguments = String.Format("-anims {0},{0} -subtract -time 0 -out {0} -nocompress -nopopups", local_animfilename);
+                            String arguments = String.Format("-anims \"{0},{0}\" -subtract -time 0 -out \"{0}\" -nocompress -nopopups", local_animfilename);
                             ProcessStartInfo psi = new ProcessStartInfo();
                             psi.Arguments = arguments;
                             psi.FileName = exe_animcombine;
@@ -156,7 +157,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                             psi.RedirectStandardOutput = true;
                             psi.UseShellExecute = false;
 
-                            Process p_animcombine = Process.Start(psi);
+                            using Process p_animcombine = Process.Start(psi);
                             // Standard output is read to the end before WaitForExit. Waiting first
                             // can deadlock once the child fills the redirected pipe buffer.
                             String output = p_animcombine.StandardOutput.ReadToEnd();
@@ -176,7 +177,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                         if (isDOFinjectionSkeleton)
                         {
                             String N_PARENT_OF_NECKROOT = "-op add[134,0]=float(0.0)";
-                            String arguments = String.Format("-anim={0} -out={0} {1}",
+                            String arguments = String.Format("-anim=\"{0}\" -out=\"{0}\" {1}",
                                                                 local_animfilename, N_PARENT_OF_NECKROOT);
                             // Backslashes in the whole argument string become forward slashes
                             // before the tool is started.
@@ -189,7 +190,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                             psi.RedirectStandardOutput = true;
                             psi.UseShellExecute = false;
 
-                            Process p_animedit = Process.Start(psi);
+                            using Process p_animedit = Process.Start(psi);
                             String output = p_animedit.StandardOutput.ReadToEnd();
                             p_animedit.WaitForExit();
                             System.Console.WriteLine(output);
@@ -203,9 +204,9 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                 }
                 catch (Exception ex)
                 {
-                    // Swallowed so that one bad clip list does not stop the run; the coalesce step
-                    // below still runs for this file.
+                    // A clip list that can't be read or adjusted ends the run before it is coalesced.
                     System.Console.WriteLine("Error: Exception processing clip list file {0}: {1}", file, ex.Message);
+                    return (EXIT_ERROR);
                 }
                 #endregion
 
@@ -213,7 +214,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                 String skel = Path.GetFileName(file);
                 String skelname = skel.Substring(0, skel.IndexOf('.'));
                 String outputdir_fullpath = Path.Combine(outputdir, skelname);
-                String arguments_coalesce = String.Format("-cliplist={0} -outdir={1} -outprefix={2}_  -framelimit={3} -score -nopopups",
+                String arguments_coalesce = String.Format("-cliplist=\"{0}\" -outdir=\"{1}\" -outprefix={2}_  -framelimit={3} -score -nopopups",
                                                             file,
                                                             outputdir_fullpath,
                                                             skelname,
@@ -234,7 +235,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                 coalescePSI.RedirectStandardOutput = true;
                 coalescePSI.UseShellExecute = false;
 
-                Process p_coalesce = Process.Start(coalescePSI);
+                using Process p_coalesce = Process.Start(coalescePSI);
                 String output2 = p_coalesce.StandardOutput.ReadToEnd();
                 p_coalesce.WaitForExit();
                 System.Console.WriteLine(output2);

@@ -7,14 +7,15 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
 {
     /// <summary>
     /// Runs Program.Main as a user does, with the stand-ins of stubs/ as the tools, on files written
-    /// into a temporary folder. The input folder is reached through a path that holds a '.'.
+    /// into a temporary folder whose path holds a space. The input folder is reached through a path
+    /// that holds a '.'.
     /// </summary>
     public sealed class ProgramTests : IDisposable
     {
         private static readonly String Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
         private static readonly String DofOp = "op add[134,0]=float(0.0)";
 
-        private readonly String m_root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly String m_root = Path.Combine(Path.GetTempPath(), "coalesce " + Guid.NewGuid().ToString("N"));
         private readonly String m_in;
         private readonly String m_out;
         private String m_output;
@@ -85,7 +86,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
         [InlineData("-i {0}")]
         public void OptionFormsAreRead(String form)
         {
-            Assert.Equal(1, Run(String.Format(form, m_in).Split(' ')));
+            Assert.Equal(1, Run(Array.ConvertAll(form.Split(' '), a => String.Format(a, m_in))));
             Assert.Contains("Error: Nothing to coalesce.", m_output);
         }
 
@@ -137,6 +138,15 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce.Tests
             File.Delete(Anim("run"));
             Assert.Equal(1, RunTools());
             Assert.Contains("Error: Animation file " + Anim("run") + " doesn't exist", m_output);
+            Assert.False(Directory.Exists(m_out));
+        }
+
+        [Fact]
+        public void ClipListNamedWithoutSkeletonEndsRunBeforeCoalesce()
+        {
+            ClipList("run", "run");
+            Assert.Equal(1, RunTools());
+            Assert.Contains("Error: Exception processing clip list file", m_output);
             Assert.False(Directory.Exists(m_out));
         }
 
