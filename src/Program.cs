@@ -111,7 +111,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                         String filename;
                         while ((filename = sr.ReadLine()) != null)
                         {
-                            if (filename.Trim().Length > 0)
+                            if (!String.IsNullOrWhiteSpace(filename))
                                 filenames_anim.Add(filename.Trim());
                         }
                         sr.Close();
