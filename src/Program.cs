@@ -211,13 +211,13 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                 #endregion
 
                 #region COALESCE Animations
-                String skel = Path.GetFileName(file);
-                String skelname = skel.Substring(0, skel.IndexOf('.'));
-                String outputdir_fullpath = Path.Combine(outputdir, skelname);
+                String cliplist_filename = Path.GetFileName(file);
+                String cliplist_name = cliplist_filename.Substring(0, cliplist_filename.IndexOf('.'));
+                String outputdir_fullpath = Path.Combine(outputdir, cliplist_name);
                 String arguments_coalesce = String.Format("-cliplist=\"{0}\" -outdir=\"{1}\" -outprefix={2}_  -framelimit={3} -score -nopopups",
                                                             file,
                                                             outputdir_fullpath,
-                                                            skelname,
+                                                            cliplist_name,
                                                             endFrame);
                 /* Ensure the output directory exists. */
                 if (!(Directory.Exists(outputdir_fullpath)))
