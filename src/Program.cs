@@ -104,7 +104,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                     slist = slist.Substring(0, slist.IndexOf('.'));
                     String[] parts = slist.Split('@');
                     String skeleton = parts[1] + ".skel";
-                    int blender_id = Convert.ToInt32(parts[2]);
+                    int blend_id = Convert.ToInt32(parts[2]);
                     List<String> filenames_anim = new List<String>();
                     using (StreamReader sr = new StreamReader(file))
                     {
@@ -144,7 +144,7 @@ namespace LORVIVIO.Pipeline.Animation.Coalesce
                         }
 
                         /* AnimCombine /SUBTRACT recorded animations if in second Blend pass. */
-                        if (blender_id == 1)
+                        if (blend_id == 1)
                         {
                             // The same file is passed as both inputs and as the output, so it is
                             // rewritten in place.
